@@ -96,6 +96,7 @@ namespace RemoteFormulaAgent.Tests
             Do(() => atLogon.Checked = true);
             using (WindowTests second = new WindowTests())
                 Assert.True(second.Control<CheckBox>("登入 Windows 時啟動").Checked);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
             Do(() => atLogon.Checked = false);
         }
 
