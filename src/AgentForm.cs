@@ -55,10 +55,10 @@ namespace RemoteFormulaAgent {
             periodic=new Timer();periodic.Interval=45000;periodic.Tick+=delegate{CheckNow();};periodic.Start();
             this.Shown+=delegate{CheckNow();};
             this.FormClosing+=delegate(object s,FormClosingEventArgs e){
-                // Closing the window only hides it to the tray, so checks keep running. Only
-                // ExitNow sets quitting, which lets the close go ahead and tears down the timer
-                // and the tray icon.
-                if(!quitting){e.Cancel=true;this.Hide();tray.ShowBalloonTip(1000,"遠端計算式","已縮到系統匣，仍會檢查網路與 EMD；右鍵可結束。",ToolTipIcon.Info);return;}
+                // The user closing the window only hides it to the tray, so checks keep running.
+                // ExitNow sets quitting; that, or a close that is not the user's (such as logoff
+                // or shutdown), lets the close go ahead and tears down the timer and the tray icon.
+                if(!quitting&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;this.Hide();tray.ShowBalloonTip(1000,"遠端計算式","已縮到系統匣，仍會檢查網路與 EMD；右鍵可結束。",ToolTipIcon.Info);return;}
                 periodic.Stop();tray.Visible=false;tray.Dispose();
             };
             LocalChecks.Log("INFO","app started; local diagnostics only; no remote command execution");

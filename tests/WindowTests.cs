@@ -129,5 +129,14 @@ namespace RemoteFormulaAgent.Tests
             Do(() => TrayItem("結束程式").PerformClick());
             Assert.True(ui.Join(60000), "the program did not end");
         }
+
+        [Fact]
+        public void WindowsShutdownIsNotCancelled()
+        {
+            FormClosingEventArgs shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            Do(() => typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { shutdown }));
+            Assert.False(shutdown.Cancel);
+            Assert.True((bool)form.Invoke((Func<bool>)(() => form.Visible)));
+        }
     }
 }
