@@ -359,15 +359,15 @@ namespace RemoteFormulaAgent
                 using (Process p = Process.Start(si))
                 {
                     if (p == null) return "NATIVE_HEARTBEAT_NOT_STARTED";
-                    // Stdout is read to the end before waiting for exit, so a full output pipe
-                    // cannot deadlock the wait.
-                    string output = p.StandardOutput.ReadToEnd();
+                    // Stdout is read asynchronously before waiting for exit, so neither a full
+                    // output pipe nor a helper that stalls with it open can block past the wait.
+                    var output = p.StandardOutput.ReadToEndAsync();
                     // A timeout kills the helper and returns without retrying. The stamp already
                     // written keeps the next try at least 30 minutes away.
                     if (!p.WaitForExit(12000)) { try { p.Kill(); } catch { } return "NATIVE_HEARTBEAT_TIMEOUT_NO_RETRY"; }
                     // Output is trimmed before validation, so trailing newlines from the helper do
                     // not break parsing or count against the length limit.
-                    if (!AllowedResponse(output.Trim(), p.ExitCode)) return "NATIVE_HEARTBEAT_REJECTED_NO_COMMANDS";
+                    if (!AllowedResponse(output.Result.Trim(), p.ExitCode)) return "NATIVE_HEARTBEAT_REJECTED_NO_COMMANDS";
                     // The receipt is written only after an accepted response, and LastReceipt
                     // depends on that. It records the outcome, not the helper's raw output.
                     string receipt = new JavaScriptSerializer().Serialize(new Dictionary<string, object>{{"schema","OW27_AGENT_NATIVE_SIGNED_HEARTBEAT_STATUS_V107"},{"checkedAt",DateTime.UtcNow.ToString("o")},{"signedHeartbeatAccepted",true},{"remoteCommands",false},{"executionEnabled",false},{"claimSubmitted",false}});
