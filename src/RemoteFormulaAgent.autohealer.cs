@@ -641,6 +641,7 @@ namespace RemoteFormulaAgent
                 // failure message as an exception.
                 if (p == null) { throw new InvalidOperationException("start returned null"); }
                 Log("INFO", "started pinned EMD bootstrap (only), pid=" + p.Id);
+                p.Dispose();
                 return "已啟動經雜湊驗證的 EMD Bootstrap；等待後續心跳與雲端握手驗證。";
             }
             catch (Exception ex) { Log("WARN", "bootstrap start failure " + ex.GetType().Name); return "EMD Bootstrap 啟動失敗（" + ex.GetType().Name + "）。"; }
