@@ -178,7 +178,7 @@ namespace RemoteFormulaAgent
                     {
                         try
                         {
-                            string legacy = Path.Combine(Config.Base, "native-heartbeat-attempt.txt");
+                            string legacy = NativeSignedHeartbeat.CooldownPath;
                             if (File.Exists(legacy))
                             {
                                 DateTime oldAttempt;
@@ -268,30 +268,29 @@ namespace RemoteFormulaAgent
             expect(CloudFreshnessStatus(baseTime.AddSeconds(-165), baseTime) == "SIGNED_HEARTBEAT_OVER_120S_STALE_NO_EXECUTION");
             expect(CloudFreshnessStatus(baseTime.AddSeconds(8), baseTime) == "SIGNED_HEARTBEAT_CLOCK_SKEW_NO_EXECUTION");
             expect(CloudFreshnessStatus(baseTime.AddSeconds(2), baseTime) == "SIGNED_HEARTBEAT_UNCERTAIN_NO_EXECUTION");
-            expect(Allowed(null, new DateTime(2026, 10, 27, 4, 0, 0, DateTimeKind.Utc), false) == "ALLOW");
-            Ledger persisted = new Ledger { schema = Schema, utcDay = "2026-10-27", utcMonth = "2026-10", lastAttemptUtc = new DateTime(2026, 10, 27, 4, 0, 0, DateTimeKind.Utc).ToString("o"), lastManualUtc = null, dailyUsed = 1, monthlyUsed = 1, failedSequence = 0 };
+            expect(Allowed(null, baseTime, false) == "ALLOW");
+            Ledger persisted = new Ledger { schema = Schema, utcDay = "2026-10-27", utcMonth = "2026-10", lastAttemptUtc = baseTime.ToString("o"), lastManualUtc = null, dailyUsed = 1, monthlyUsed = 1, failedSequence = 0 };
             expect(Valid(persisted));
-            DateTime base0 = new DateTime(2026, 10, 27, 4, 0, 0, DateTimeKind.Utc);
-            expect(Allowed(persisted, base0.AddSeconds(100), false) == "COOLDOWN_DENIED");
-            expect(Allowed(persisted, base0.AddSeconds(170), false) == "ALLOW");
+            expect(Allowed(persisted, baseTime.AddSeconds(100), false) == "COOLDOWN_DENIED");
+            expect(Allowed(persisted, baseTime.AddSeconds(170), false) == "ALLOW");
             persisted.failedSequence = 1;
-            expect(Allowed(persisted, base0.AddSeconds(200), false) == "COOLDOWN_DENIED");
+            expect(Allowed(persisted, baseTime.AddSeconds(200), false) == "COOLDOWN_DENIED");
             expect(DelaySeconds(1) == 300 && DelaySeconds(2) == 600);
             expect(DelaySeconds(3) == 1200 && DelaySeconds(4) == 3600);
             persisted.failedSequence = 0; persisted.dailyUsed = DailyLimit;
-            expect(Allowed(persisted, base0.AddMinutes(10), false) == "DAILY_LIMIT_DENIED");
+            expect(Allowed(persisted, baseTime.AddMinutes(10), false) == "DAILY_LIMIT_DENIED");
             persisted.dailyUsed = 1; persisted.monthlyUsed = MonthlyLimit;
-            expect(Allowed(persisted, base0.AddMinutes(10), false) == "MONTHLY_LIMIT_DENIED");
-            persisted.monthlyUsed = 1; persisted.lastManualUtc = base0.ToString("o");
-            expect(Allowed(persisted, base0.AddMinutes(10), true) == "MANUAL_30M_COOLDOWN_DENIED");
-            expect(Allowed(persisted, base0.AddMinutes(31), true) == "ALLOW");
+            expect(Allowed(persisted, baseTime.AddMinutes(10), false) == "MONTHLY_LIMIT_DENIED");
+            persisted.monthlyUsed = 1; persisted.lastManualUtc = baseTime.ToString("o");
+            expect(Allowed(persisted, baseTime.AddMinutes(10), true) == "MANUAL_30M_COOLDOWN_DENIED");
+            expect(Allowed(persisted, baseTime.AddMinutes(31), true) == "ALLOW");
             // A persisted new UTC day/month permits a new request even if old counters are full.
             persisted.utcDay = "2026-10-26"; persisted.dailyUsed = DailyLimit;
-            expect(Allowed(persisted, base0.AddMinutes(31), false) == "ALLOW");
+            expect(Allowed(persisted, baseTime.AddMinutes(31), false) == "ALLOW");
             persisted.utcMonth = "2026-09"; persisted.monthlyUsed = MonthlyLimit;
-            expect(Allowed(persisted, base0.AddMinutes(31), false) == "ALLOW");
+            expect(Allowed(persisted, baseTime.AddMinutes(31), false) == "ALLOW");
             // Schema/bounds rejection and backward clock simulation are fail-closed.
-            persisted.schema = "INVALID"; expect(!Valid(persisted)); persisted.schema = Schema; persisted.dailyUsed = -1; expect(!Valid(persisted)); persisted.dailyUsed = 1; expect(Allowed(persisted, base0.AddSeconds(-10), false) == "CLOCK_ROLLBACK_DENIED");
+            persisted.schema = "INVALID"; expect(!Valid(persisted)); persisted.schema = Schema; persisted.dailyUsed = -1; expect(!Valid(persisted)); persisted.dailyUsed = 1; expect(Allowed(persisted, baseTime.AddSeconds(-10), false) == "CLOCK_ROLLBACK_DENIED");
             expect(true);
             return n;
         }

@@ -161,7 +161,7 @@ namespace RemoteFormulaAgent
                     for (int i = 0; i < AutoHeartbeat.TestLogic(); i++) ok(true);
                     // The result file is written before the test heartbeat is deleted. An
                     // exception skips both steps and adds one failure.
-                    File.WriteAllText(Path.Combine(dir, "self-test-result.json"), new JavaScriptSerializer().Serialize(new Dictionary<string, object>{{"version","1.0.8.1-cloud-120s-heartbeat-truth"},{"pass",pass},{"fail",fail},{"completedAt",DateTime.UtcNow.ToString("o")},{"sourceOnly",true},{"previousVersionDeleted",true}}));
+                    File.WriteAllText(Path.Combine(dir, "self-test-result.json"), new JavaScriptSerializer().Serialize(new Dictionary<string, object>{{"version",Config.Version},{"pass",pass},{"fail",fail},{"completedAt",DateTime.UtcNow.ToString("o")},{"sourceOnly",true},{"previousVersionDeleted",true}}));
                     if (File.Exists(path)) File.Delete(path);
                 }
                 catch (Exception ex) { LocalChecks.Log("ERROR", "selftest failure " + ex.GetType().Name); fail++; }

@@ -22,7 +22,7 @@ namespace RemoteFormulaAgent
         internal const string PagesHost = "preview-pages.example";
         internal const string NativeSidecarEndpoint = "https://cloud-backend.example/functions/v1/formula-v2-sidecar-control";
         internal static string Base { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RemoteFormulaAgent"); } }
-        internal static string Script { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ManagerFormulaAgent", "bootstrap", BootstrapFile); } }
+        internal static string Script { get { return Path.Combine(ManagerBase, "bootstrap", BootstrapFile); } }
         internal static string Node { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "node.exe"); } }
         internal static string ResultFile { get { return Path.Combine(Base, "diagnostic-last.json"); } }
         internal static string ManagerBase { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ManagerFormulaAgent"); } }
@@ -538,8 +538,8 @@ namespace RemoteFormulaAgent
             var bootstrapHeartbeat = ReadLocalHeartbeat(Config.BootstrapHeartbeat, "manager-emd-bootstrap-local-heartbeat/v1", DateTime.UtcNow);
             // Both heartbeats are judged against their own UtcNow read, taken moments apart.
             var sidecarHeartbeat = ReadLocalHeartbeat(Config.SidecarHeartbeat, "manager-formula-v2-phase2-sidecar-heartbeat/v1", DateTime.UtcNow);
-            int phase45Pid = ProcessPid("formula-v2-phase45-sidecar.mjs");
-            int legacyPid = ProcessPid("formula-v2-session-sidecar.mjs");
+            int phase45Pid = ProcessPid(Config.Phase45SidecarFile);
+            int legacyPid = ProcessPid(Config.SidecarFile);
             string generation = SidecarGeneration(phase45Pid > 0, legacyPid > 0);
             // When neither or both generations are present, the legacy pid is used.
             // MatchSidecarHeartbeat rejects those generations anyway.
@@ -559,7 +559,7 @@ namespace RemoteFormulaAgent
                 internetReachable = (preview || cloud),
                 cloudTcp443Reachable = cloud,
                 previewTcp443Reachable = preview,
-                bootstrapProcessPresent = ProcessPresent("manager-emd-bootstrap-agent.mjs"),
+                bootstrapProcessPresent = ProcessPresent(Config.BootstrapFile),
                 bootstrapFilePinned = PinnedBootstrap(),
                 bootstrapLegacySitesReference = LegacySitesReference(),
                 sidecarProcessPresent = (phase45Pid > 0 || legacyPid > 0),
@@ -621,7 +621,7 @@ namespace RemoteFormulaAgent
         internal static string StartTrustedBootstrap(bool confirmAlreadyMissing)
         {
             // A running bootstrap is left untouched, so this method never starts a second copy.
-            if (ProcessPresent("manager-emd-bootstrap-agent.mjs")) { return "EMD Bootstrap 程序已存在；沒有重啟或中止。"; }
+            if (ProcessPresent(Config.BootstrapFile)) { return "EMD Bootstrap 程序已存在；沒有重啟或中止。"; }
             if (!PinnedBootstrap()) { return "拒絕啟動：EMD 啟動檔不存在或 SHA-256 與已核驗版本不同。"; }
             if (LegacySitesReference()) { return "拒絕啟動：EMD Bootstrap 程式仍含舊 Sites 參照，必須先完成零 Sites 改造。"; }
             if (!File.Exists(Config.Node)) { return "拒絕啟動：未找到受信 Node.js 路徑。"; }
