@@ -24,9 +24,9 @@ namespace RemoteFormulaAgent {
             this.Text="遠端計算式"; this.Width=640; this.Height=590; this.StartPosition=FormStartPosition.CenterScreen; this.MinimumSize=new Size(580,580);
             this.BackColor=Color.FromArgb(246,250,255); this.Font=new Font("Microsoft JhengHei",10f); this.MaximizeBox=false;
             try{this.Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);}catch{}
-            Label h=new Label(){Text="◉  遠端計算式",Font=new Font("Microsoft JhengHei",20f,FontStyle.Bold),ForeColor=Color.FromArgb(25,66,122),AutoSize=true,Location=new Point(26,19)};
-            Label l=new Label(){Text="電腦端代理 v1.0.8.1  ·  雲端120秒心跳狀態核對",AutoSize=true,ForeColor=Color.FromArgb(81,102,132),Location=new Point(31,65)};
-            Controls.Add(h); Controls.Add(l);
+            Label heading=new Label(){Text="◉  遠端計算式",Font=new Font("Microsoft JhengHei",20f,FontStyle.Bold),ForeColor=Color.FromArgb(25,66,122),AutoSize=true,Location=new Point(26,19)};
+            Label subtitle=new Label(){Text="電腦端代理 v1.0.8.1  ·  雲端120秒心跳狀態核對",AutoSize=true,ForeColor=Color.FromArgb(81,102,132),Location=new Point(31,65)};
+            Controls.Add(heading); Controls.Add(subtitle);
             wifi=AddRow("電腦網路",104); web=AddRow("遠端雲端",143); native=AddRow("原生 Sidecar 入口",182); boot=AddRow("EMD Bootstrap",221);
             side=AddRow("EMD Sidecar",260); last=AddRow("最後檢查",299);
             gate=new Label(){Text="正式指令：封鎖；安全診斷不代表雲端握手成功",Location=new Point(29,333),ForeColor=Color.FromArgb(160,87,28),Width=550,Height=32,AutoEllipsis=true};
@@ -48,8 +48,8 @@ namespace RemoteFormulaAgent {
             Controls.Add(autoHb);
             autoHb.CheckedChanged+=delegate{AutoHeartbeat.SetEnabled(autoHb.Checked);};
             tray=new NotifyIcon();tray.Icon=this.Icon;tray.Text="遠端計算式｜安全本機代理";tray.Visible=true;
-            ContextMenuStrip n=new ContextMenuStrip();n.Items.Add("開啟遠端計算式",null,delegate{RestoreWindow();});n.Items.Add("立即檢查",null,delegate{CheckNow();});n.Items.Add("結束程式",null,delegate{ExitNow();});
-            tray.ContextMenuStrip=n;tray.DoubleClick+=delegate{RestoreWindow();};
+            ContextMenuStrip menu=new ContextMenuStrip();menu.Items.Add("開啟遠端計算式",null,delegate{RestoreWindow();});menu.Items.Add("立即檢查",null,delegate{CheckNow();});menu.Items.Add("結束程式",null,delegate{ExitNow();});
+            tray.ContextMenuStrip=menu;tray.DoubleClick+=delegate{RestoreWindow();};
             // The first scan is triggered by Shown; after that the timer fires every 45 seconds on
             // the UI thread.
             periodic=new Timer();periodic.Interval=45000;periodic.Tick+=delegate{CheckNow();};periodic.Start();
@@ -72,7 +72,7 @@ namespace RemoteFormulaAgent {
             // follow-up from a dialog that lands while a scan is still running is dropped, not
             // queued. The finally block below always clears the flag, even when the probe throws.
             if(Interlocked.CompareExchange(ref scanning,1,0)!=0)return;
-            ThreadPool.QueueUserWorkItem(delegate(object nix){
+            ThreadPool.QueueUserWorkItem(delegate(object state){
                 try{
                 Snapshot snap=null; string result=""; Exception failure=null;
                 // missedBootstrap counts consecutive scans with no bootstrap process and resets to

@@ -156,15 +156,15 @@ namespace RemoteFormulaAgent
             if (!manual && !Enabled) return "AUTO_DISABLED_NO_REQUEST";
             if (!Ready(snap)) return "EMD_PREFLIGHT_FAIL_NO_REQUEST";
             if (!NativeSignedHeartbeat.HelperPinned() || !File.Exists(Config.Node)) return "HELPER_PIN_FAIL_NO_REQUEST";
-            bool rights = false;
+            bool acquired = false;
             // The named mutex serializes budget use across processes in the session. The worker
             // flag in Wake only covers this process.
             using (Mutex mtx = new Mutex(false, @"Local\OW27_WIFI_NATIVE_BUDGET_V108"))
             {
                 // An abandoned mutex still passes ownership to this thread, so the budget is not
                 // locked out after another holder dies.
-                try { rights = mtx.WaitOne(0); } catch (AbandonedMutexException) { rights = true; }
-                if (!rights) return "OTHER_WORKER_BUSY_NO_REQUEST";
+                try { acquired = mtx.WaitOne(0); } catch (AbandonedMutexException) { acquired = true; }
+                if (!acquired) return "OTHER_WORKER_BUSY_NO_REQUEST";
                 try
                 {
                     Ledger l;

@@ -196,12 +196,12 @@ namespace RemoteFormulaAgent
                 {
                     response = (HttpWebResponse)request.GetResponse();
                 }
-                catch (WebException sessionError)
+                catch (WebException webError)
                 {
                     // Error statuses such as 4xx and 5xx arrive as a WebException carrying a
                     // response. Only a missing response, as in DNS, TLS or timeout failures, is a
                     // network failure.
-                    response = sessionError.Response as HttpWebResponse;
+                    response = webError.Response as HttpWebResponse;
                     if (response == null) { return "TLS_OR_NETWORK_UNVERIFIED"; }
                 }
                 // Disposing the response here covers both the success path and the error path.
@@ -411,18 +411,18 @@ namespace RemoteFormulaAgent
                 var err = data.ContainsKey("lastError") ? (data["lastError"] as string) : null;
                 result.errorClass = ErrorClass(err);
                 var updated = data.ContainsKey("updatedAt") ? (data["updatedAt"] as string) : null;
-                DateTime age;
+                DateTime updatedTime;
                 // AssumeUniversal with AdjustToUniversal reads a stamp without an offset as UTC. A
                 // missing or unparsable updatedAt leaves fresh and healthy false, while the state,
                 // pid and version already read are kept.
                 if (!DateTime.TryParse(updated, System.Globalization.CultureInfo.InvariantCulture,
-                      System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out age))
+                      System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out updatedTime))
                 { return result; }
                 // Delta is now minus heartbeat time in seconds; a stamp up to 5 seconds in the
                 // future is tolerated, and anything older than 180 seconds is stale. Example:
                 // updatedAt 170 seconds ago gives delta 170, which is fresh; 181 seconds ago is
                 // stale.
-                double delta = (now.ToUniversalTime() - age.ToUniversalTime()).TotalSeconds;
+                double delta = (now.ToUniversalTime() - updatedTime.ToUniversalTime()).TotalSeconds;
                 result.fresh = delta >= -5.0 && delta <= 180.0;
                 result.healthy = result.fresh && ((result.state == "ONLINE" || result.state == "RUNNING") && result.errorClass == "NONE");
             }
