@@ -74,7 +74,7 @@ namespace RemoteFormulaAgent {
             if(Interlocked.CompareExchange(ref scanning,1,0)!=0)return;
             ThreadPool.QueueUserWorkItem(delegate(object state){
                 try{
-                Snapshot snap=null; string result=""; Exception failure=null;
+                Snapshot snap=null; string result="";
                 // missedBootstrap counts consecutive scans with no bootstrap process and resets to
                 // zero as soon as one is seen. AutoStartAllowed gets that streak, so a single
                 // missed scan can be judged differently from a long gap.
@@ -89,16 +89,14 @@ namespace RemoteFormulaAgent {
                     // example, starts at 0, 6 and 12 minutes use up the window, and the next
                     // automatic start cannot come until the window resets after minute 60.
                     if(ok && DateTime.UtcNow-lastLaunch>TimeSpan.FromMinutes(5)){if(DateTime.UtcNow-launchWindow>TimeSpan.FromHours(1)){launchWindow=DateTime.UtcNow;launches=0;} if(launches<3){launches++;lastLaunch=DateTime.UtcNow;result=LocalChecks.StartTrustedBootstrap(true);LocalChecks.Log("INFO","auto EMD bootstrap repair attempted: "+result);}}}
-                catch(Exception ex){failure=ex;}
                 // Only the exception type is logged, not its message. A failed probe leaves the
                 // labels showing their previous values.
-                if(failure!=null)LocalChecks.Log("ERROR","status probe "+failure.GetType().Name);
+                catch(Exception ex){LocalChecks.Log("ERROR","status probe "+ex.GetType().Name);}
                 }finally{Interlocked.Exchange(ref scanning,0);}
             });
         }
         private void VerifyNativeHeartbeat(Button button){
-            string intro="只透過已核對 SHA-256 的本機輔助程式送一次原生 HEARTBEAT；每 30 分鐘最多一次，不能提交 CLAIM 或 Windows 命令。是否執行？"; bool approved=MessageBox.Show(intro,"原生簽章心跳",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;
-            if(!approved)return;
+            string intro="只透過已核對 SHA-256 的本機輔助程式送一次原生 HEARTBEAT；每 30 分鐘最多一次，不能提交 CLAIM 或 Windows 命令。是否執行？"; if(MessageBox.Show(intro,"原生簽章心跳",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
             button.Enabled=false;
             // The probe and the heartbeat run off the UI thread. The button stays disabled until
             // the result box is shown, so repeated clicks cannot stack up sends.
